@@ -110,7 +110,7 @@ namespace P3DAircraftSelector
                 // The favorites list lives beside the simulator's own settings in the user's
                 // application data folder.
                 this.favFile = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lockheed Martin");
-                this.favFile = System.IO.Path.Combine(this.favFile, "Prepar3D V4");
+                this.favFile = System.IO.Path.Combine(this.favFile, "Prepar3D v4");
                 this.favFile = System.IO.Path.Combine(this.favFile, "VehicleFavorites.xml");
 
                 this.myFavorites = null;

@@ -11,7 +11,7 @@ namespace P3DAircraftSelector
     public class VehicleFavorites
     {
         [XmlElement(ElementName = "string")]
-        public List<string> titles;
+        public List<string> titles = new List<string>();
     }
 
    

@@ -424,9 +424,9 @@ namespace P3DAircraftSelector
         }
         public bool hasPanel()
         {
-            if (panelName != null)
+            if (panelName != null && panelName.Length > 0)
             {
-                // A named panel is looked up as "panel.<name>\panel.cfg"; without a panel key, the
+                // A named panel is looked up as "panel.<name>\panel.cfg"; without a panel name, the
                 // plain "panel\panel.cfg" is checked.
                 return File.Exists(aircraftdir.FullName + Path.DirectorySeparatorChar + "panel." + panelName + Path.DirectorySeparatorChar + "panel.cfg");
             }
@@ -748,16 +748,15 @@ namespace P3DAircraftSelector
                                 int idx = parts[1].IndexOf("/");
                                 if (idx > 0)
                                 {
-                                    // The cut removes the marker and one character before it. So "
-                                    // Airplane // note" (marker at 10) becomes " Airplane" and
-                                    // then "Airplane". A marker at position 0 is left in place
-                                    // because idx must be above 0.
-                                    parts[1] = parts[1].Substring(0, idx - 1).Trim();
+                                    // The cut removes the marker and what follows it. So
+                                    // "Airplane// note" becomes "Airplane". A marker at position 0
+                                    // is left in place because idx must be above 0.
+                                    parts[1] = parts[1].Substring(0, idx).Trim();
                                 }
                                 idx = parts[1].IndexOf(";");
                                 if (idx > 0)
                                 {
-                                    parts[1] = parts[1].Substring(0, idx - 1).Trim();
+                                    parts[1] = parts[1].Substring(0, idx).Trim();
                                 }
                                 try
                                 {
@@ -773,12 +772,12 @@ namespace P3DAircraftSelector
                                 int idx = parts[1].IndexOf("/");
                                 if (idx > 0)
                                 {
-                                    parts[1] = parts[1].Substring(0, idx - 1).Trim();
+                                    parts[1] = parts[1].Substring(0, idx).Trim();
                                 }
                                 idx = parts[1].IndexOf(";");
                                 if (idx > 0)
                                 {
-                                    parts[1] = parts[1].Substring(0, idx - 1).Trim();
+                                    parts[1] = parts[1].Substring(0, idx).Trim();
                                 }
                                 try
                                 {

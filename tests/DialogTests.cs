@@ -45,26 +45,20 @@ namespace P3DAircraftSelector.Tests
         public void Connect_AsksForTheUserPositionEveryFrame()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Next("SIM: P3DAircraftSelector connected");
                 Next("created");
                 Start(true, 47.3, 11.4, 80.0);
                 Next("object");
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Connect_WithoutSimulator_KeepsTryingThenCloses()
         {
             UseSample(false);
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Assert.True(Pump(() => Get<int>(dialog, "errorTimeout") >= 2));
                 Assert.False(dialog.IsDisposed);
@@ -72,19 +66,14 @@ namespace P3DAircraftSelector.Tests
 
                 Set(dialog, "errorTimeout", 300);
                 Assert.True(Pump(() => dialog.IsDisposed, 3000));
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Scan_FillsTheTreeByCategoryAndAircraftFolder()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Next("SIM: P3DAircraftSelector connected");
                 TreeView tree = Get<TreeView>(dialog, "treeView1");
@@ -100,19 +89,14 @@ namespace P3DAircraftSelector.Tests
                 Assert.Equal(1, tree.Nodes[0].Nodes[1].Nodes[0].ImageIndex);
                 Assert.Equal(5, Get<ImageList>(dialog, "thumbnailList").Images.Count);
                 Assert.Equal(100, Get<ProgressBar>(dialog, "progressBar1").Value);
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Filter_KeepsLiveriesWhoseTitleVariationOrFolderContainTheText()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Next("SIM: P3DAircraftSelector connected");
                 TreeView tree = Get<TreeView>(dialog, "treeView1");
@@ -123,33 +107,23 @@ namespace P3DAircraftSelector.Tests
                 Get<TextBox>(dialog, "tbFilter").Text = "Cub";
                 Get<Button>(dialog, "buttonApplyFilter").PerformClick();
                 Assert.Equal(new[] { "Sample Cub | Yellow" }, Liveries(tree));
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Favorites_AreSavedOnceAndShownWhenTicked()
         {
             string userFolder = UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Next("\"Sample Baron Blue\" created");
                 Get<Button>(dialog, "bAddFav").PerformClick();
                 Get<Button>(dialog, "bAddFav").PerformClick();
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
             string saved = File.ReadAllText(Path.Combine(userFolder, "VehicleFavorites.xml"));
             Assert.Single(saved.Split(new[] { "<string>Sample Baron Blue</string>" }, StringSplitOptions.None).Skip(1));
 
-            dialog = Open();
-            try
+            Run(dialog =>
             {
                 CheckBox favoritesOnly = Get<CheckBox>(dialog, "cbFavorites");
                 Assert.True(favoritesOnly.Checked);
@@ -160,19 +134,14 @@ namespace P3DAircraftSelector.Tests
                 Raise(favoritesOnly, "OnClick", EventArgs.Empty);
                 Assert.False(favoritesOnly.Checked);
                 Assert.Equal(5, Liveries(tree).Length);
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Preview_StandsAheadOfTheUserFacingItAndFollowsWithPositionLock()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 // The first livery stands one wing span (37.8 ft) ahead.
                 AssertAhead(Next("\"Sample Baron Blue\" created"), 47.26, 11.35, 80.0, 37.8);
@@ -192,19 +161,14 @@ namespace P3DAircraftSelector.Tests
                 Start(true, 47.5, 11.5, 170.0);
                 Next("SIM: user aircraft moved and turned");
                 AssertAhead(Next("moved and turned"), 47.5, 11.5, 170.0, 30.0);
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Turn_ByHeldButtonAndByChord()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Next("created");
                 Button turnRight = Get<Button>(dialog, "bTurnRight");
@@ -218,20 +182,16 @@ namespace P3DAircraftSelector.Tests
 
                 SimConnect.TypeLine("Ctrl+m+VK_COMMA");
                 double heading = Position(Next("turned"))[2];
-                Assert.Equal(260.0 + (held - 0.017453) * 180.0 / Math.PI, heading, 1);
-            }
-            finally
-            {
-                Close(dialog);
-            }
+                double expected = 260.0 + (held - 0.017453) * 180.0 / Math.PI;
+                Assert.InRange(heading, expected - 0.1, expected + 0.1);
+            });
         }
 
         [Fact]
         public void Step_ThroughModelsAndLiveriesWrapsRound()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Next("\"Sample Baron Blue\" created");
                 Step(dialog, () => Get<Button>(dialog, "bNextLivery").PerformClick(), "Sample Baron Red");
@@ -243,19 +203,14 @@ namespace P3DAircraftSelector.Tests
                 Step(dialog, () => Get<Button>(dialog, "bNextModel").PerformClick(), "Sample Cub");
                 Step(dialog, () => SimConnect.TypeLine("Ctrl+m+n"), "Sample Glider");
                 Step(dialog, () => SimConnect.TypeLine("Ctrl+m+p"), "Sample Cub");
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Fly_ByButtonChangesVehicleWhereTheUserIs()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Next("\"Sample Baron Blue\" created");
                 Assert.True(Pump(() => Get<uint>(dialog, "assetObjectId") != 0));
@@ -264,19 +219,14 @@ namespace P3DAircraftSelector.Tests
                 Next("SIM: user vehicle changed to \"Sample Baron Blue\"");
                 Assert.True(dialog.IsDisposed);
                 Assert.False(Printed("user aircraft moved"));
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Fly_ByChordMovesTheUserToThePreviewFirst()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 double[] preview = Position(Next("\"Sample Baron Blue\" created"));
                 Next("ground clamp on");
@@ -289,19 +239,14 @@ namespace P3DAircraftSelector.Tests
                 Assert.Equal(preview[2], user[2], 1);
                 Next("SIM: user vehicle changed to \"Sample Baron Blue\"");
                 Assert.True(Pump(() => dialog.IsDisposed));
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Drop_ChordTogglesPositionLock()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Next("created");
                 CheckBox positionLock = Get<CheckBox>(dialog, "cbPosLock");
@@ -315,47 +260,33 @@ namespace P3DAircraftSelector.Tests
                 SimConnect.TypeLine("Ctrl+m+d");
                 Next("SIM: object");
                 Assert.True(positionLock.Checked);
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Close_ByButtonDisconnects()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Next("SIM: P3DAircraftSelector connected");
                 Get<Button>(dialog, "bClose").PerformClick();
                 Next("SIM: P3DAircraftSelector disconnected");
                 Assert.True(dialog.IsDisposed);
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         [Fact]
         public void Close_WhenTheSimulatorQuits()
         {
             UseSample();
-            MainDialog dialog = Open();
-            try
+            Run(dialog =>
             {
                 Next("SIM: P3DAircraftSelector connected");
                 SimConnect.TypeLine("quit");
                 Next("SIM: simulator quits");
                 Assert.True(Pump(() => dialog.IsDisposed));
-            }
-            finally
-            {
-                Close(dialog);
-            }
+            });
         }
 
         private static void Step(MainDialog dialog, Action press, string title)

@@ -85,20 +85,25 @@ namespace P3DAircraftSelector.Tests
             cursor = output.ToString().Length;
         }
 
-        public static MainDialog Open()
+        /// <summary>
+        /// Opens the dialog as Program.Main creates it, runs the job on it and closes it.
+        /// </summary>
+        public static void Run(Action<MainDialog> job)
         {
             MainDialog dialog = new MainDialog();
             dialog.Show();
-            return dialog;
-        }
-
-        public static void Close(MainDialog dialog)
-        {
-            if (!dialog.IsDisposed)
+            try
             {
-                dialog.Close();
+                job(dialog);
             }
-            Pump(() => false, 100);
+            finally
+            {
+                if (!dialog.IsDisposed)
+                {
+                    dialog.Close();
+                }
+                Pump(() => false, 100);
+            }
         }
 
         /// <summary>

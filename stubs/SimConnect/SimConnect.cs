@@ -139,6 +139,7 @@ namespace LockheedMartin.Prepar3D.SimConnect
         private static DateTime settingsTime;
         // After a quit the simulator runs again only once its settings file is written anew.
         private static DateTime quitSettingsTime;
+        private static readonly MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private readonly string name;
         private readonly IntPtr windowHandle;
@@ -296,7 +297,7 @@ namespace LockheedMartin.Prepar3D.SimConnect
             {
                 Marshal.FreeHGlobal(buffer);
             }
-            Dictionary<string, double> changed = new Dictionary<string, double>(simObject.Variables, StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, double> changed = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < values.Length; i++)
             {
                 changed[definition[i][0]] = FromUnits(values[i], definition[i][1]);
@@ -372,8 +373,8 @@ namespace LockheedMartin.Prepar3D.SimConnect
             {
                 this.Press(line.Trim());
             }
-            string settingsFile = Environment.GetEnvironmentVariable("SIMCONNECT_SETTINGS");
-            if (settingsFile != null && File.Exists(settingsFile) && File.GetLastWriteTimeUtc(settingsFile) != settingsTime)
+            string settingsFile = SettingsFile();
+            if (settingsFile != null && File.GetLastWriteTimeUtc(settingsFile) != settingsTime)
             {
                 this.MoveUserAircraft(ReadSettings());
             }
@@ -393,7 +394,6 @@ namespace LockheedMartin.Prepar3D.SimConnect
             Control window = Control.FromHandle(this.windowHandle);
             if (this.messages.Count > 0 && window != null)
             {
-                MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
                 wndProc.Invoke(window, new object[] { Message.Create(this.windowHandle, (int)this.userMessage, IntPtr.Zero, IntPtr.Zero) });
             }
         }
@@ -534,8 +534,8 @@ namespace LockheedMartin.Prepar3D.SimConnect
 
         private static Dictionary<string, string> ReadSettings()
         {
-            string settingsFile = Environment.GetEnvironmentVariable("SIMCONNECT_SETTINGS");
-            if (settingsFile == null || !File.Exists(settingsFile))
+            string settingsFile = SettingsFile();
+            if (settingsFile == null)
             {
                 return null;
             }
@@ -550,6 +550,15 @@ namespace LockheedMartin.Prepar3D.SimConnect
                 }
             }
             return settings;
+        }
+
+        /// <summary>
+        /// The settings file that SIMCONNECT_SETTINGS names, or null when there is none.
+        /// </summary>
+        private static string SettingsFile()
+        {
+            string settingsFile = Environment.GetEnvironmentVariable("SIMCONNECT_SETTINGS");
+            return settingsFile != null && File.Exists(settingsFile) ? settingsFile : null;
         }
 
         private static double ReadNumber(Dictionary<string, string> settings, string key)

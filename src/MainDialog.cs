@@ -678,6 +678,11 @@ namespace P3DAircraftSelector
                                 initPos.Heading = GeoCalc.RadiansToDegrees(pos.heading + Math.PI + this.modelHeading);
                                 initPos.OnGround = 1;
                                 initPos.Airspeed = 0;
+                                // The move record starts at the new object's spot and heading, so
+                                // fly-it finds it even when the position lock never moved it.
+                                this.moveStruct.latitude = this.targetLoc.Latitude;
+                                this.moveStruct.longitude = this.targetLoc.Longitude;
+                                this.moveStruct.heading = (pos.heading + Math.PI + this.modelHeading) % (Math.PI * 2.0);
                                 simconnect.AICreateSimulatedObjectEx(this.asset.title, initPos, DATA_REQUESTS.CREATE_ASSET, false, 0);
                             }
                             else

@@ -222,12 +222,15 @@ namespace P3DAircraftSelector.Tests
             });
         }
 
-        [Fact]
-        public void Fly_ByChordMovesTheUserToThePreviewFirst()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Fly_ByChordMovesTheUserToThePreviewFirst(bool positionLock)
         {
             UseSample();
             Run(dialog =>
             {
+                Get<CheckBox>(dialog, "cbPosLock").Checked = positionLock;
                 double[] preview = Position(Next("\"Sample Baron Blue\" created"));
                 Next("ground clamp on");
                 Pump(() => false, 200);

@@ -626,7 +626,7 @@ namespace P3DAircraftSelector
     {
         public System.Globalization.CultureInfo culture;
         public System.Globalization.NumberFormatInfo numberFormat;
-        public List<Livery> liveryData;
+        public List<Livery> liveryData = new List<Livery>();
         TreeView treeView1;
         ImageList imageList;
         ProgressBar progressBar1;

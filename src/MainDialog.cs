@@ -170,7 +170,7 @@ namespace P3DAircraftSelector
                     this.connectionTimer.Stop();
                     
                     soFinder.Scan();
-                    if (this.cbFavorites.Checked)
+                    if (this.cbFavorites.Checked && myFavorites != null)
                     {
                         soFinder.ApplyFilter(null, myFavorites.titles);
                     }

@@ -116,6 +116,8 @@ namespace P3DAircraftSelector.Tests
             string userFolder = UseSample();
             Run(dialog =>
             {
+                // Ticked before the connection with no favourites saved yet: the preview still comes.
+                Raise(Get<CheckBox>(dialog, "cbFavorites"), "OnClick", EventArgs.Empty);
                 Next("\"Sample Baron Blue\" created");
                 Get<Button>(dialog, "bAddFav").PerformClick();
                 Get<Button>(dialog, "bAddFav").PerformClick();

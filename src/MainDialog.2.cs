@@ -641,7 +641,7 @@ namespace P3DAircraftSelector
             this.imageList = imageList;
             this.progressBar1 = progressBar;
             // ActivateSim leaves mySim null when Prepar3D.cfg or the SetupPath registry value is
-            // absent. Scan calls into mySim, so it needs this lookup to have succeeded.
+            // absent; Scan then finds no folders and lists nothing.
             ActivateSim();
         }
         void ScanDirsRecursive(DirectoryInfo startPath)
@@ -877,7 +877,10 @@ namespace P3DAircraftSelector
         {
             List<string> simobjectsPaths = new List<string>();
 
-            mySim.GetSimObjectsPaths(simobjectsPaths);
+            if (mySim != null)
+            {
+                mySim.GetSimObjectsPaths(simobjectsPaths);
+            }
             // Each scan replaces the previous list rather than adding to it.
             liveryData = new List<Livery>();
             foreach (string startPath in simobjectsPaths)

@@ -24,9 +24,24 @@ namespace P3DAircraftSelector.Tests
                 + "SimObjectPaths.2=" + rooted + "\nSimObjectPaths.3=SimObjects/Missing\n[Other]\nSimObjectPaths.4=SimObjects/Airplanes\n");
 
             List<string> paths = new List<string>();
-            new Simulator(SIMULATOR.P3D_V4, install, cfg).GetSimObjectsPaths(paths);
+            Simulator simulator = new Simulator(SIMULATOR.P3D_V4, install, cfg);
+            simulator.AddLocalSimObjectsPath("SimObjects/Boats");
+            simulator.GetSimObjectsPaths(paths);
 
-            Assert.Equal(new[] { Path.Combine(install, "SimObjects/Airplanes"), Path.Combine(install, "SimObjects/Boats"), rooted }, paths);
+            Assert.Equal(new[] { Path.Combine(install, "SimObjects/Boats"), Path.Combine(install, "SimObjects/Airplanes"), Path.Combine(install, "SimObjects/Boats"), rooted }, paths);
+        }
+
+        [Fact]
+        public void Scan_WithoutPrepar3DCfg_ListsNothing()
+        {
+            UseInstall(NewFolder(), null);
+            TreeView tree = new TreeView();
+            SimObjectFinder finder = new SimObjectFinder(tree, new ImageList(), new ProgressBar());
+
+            finder.Scan();
+
+            Assert.Empty(finder.liveryData);
+            Assert.Empty(tree.Nodes);
         }
 
         [Fact]

@@ -273,9 +273,9 @@ namespace P3DAircraftSelector
         {
             if (line == null)
                 return false;
-            // Any '[' anywhere in a non-comment line ends the section. ConfigFile.ReadData then
-            // drops that line unless it begins with '['.
-            if (!line.Trim().StartsWith("//") && line.Contains("["))
+            // A non-comment line starting with '[' ends the section; ConfigFile.ReadData starts
+            // the next section from it.
+            if (!line.Trim().StartsWith("//") && line.Trim().StartsWith("["))
                 return false;
             // Blank lines are dropped; WriteData puts a single blank line after each section
             // instead.
@@ -997,13 +997,15 @@ namespace P3DAircraftSelector
             {
                 // The 64-bit registry view is opened explicitly, so the key is read from the
                 // 64-bit HKLM\SOFTWARE branch even when running as a 32-bit process.
-                RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                key = key.OpenSubKey(@"SOFTWARE\Lockheed Martin\Prepar3D v4");
+                RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                RegistryKey key = baseKey.OpenSubKey(@"SOFTWARE\Lockheed Martin\Prepar3D v4");
                 object myValue = null;
                 if (key != null)
                 {
                     myValue = key.GetValue("SetupPath", null);
+                    key.Close();
                 }
+                baseKey.Close();
                 // SetupPath must name an existing folder; the per-user config path is passed along
                 // with it.
                 if (myValue != null && Directory.Exists(myValue.ToString()))

@@ -117,9 +117,10 @@ namespace P3DAircraftSelector
                 if (File.Exists(this.favFile))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(VehicleFavorites));
-                    StreamReader sr = new StreamReader(this.favFile);
-                    this.myFavorites = (VehicleFavorites)serializer.Deserialize(sr);
-                    sr.Close();
+                    using (StreamReader sr = new StreamReader(this.favFile))
+                    {
+                        this.myFavorites = (VehicleFavorites)serializer.Deserialize(sr);
+                    }
                 }
                 // When no file exists myFavorites stays null and this line throws; the empty catch
                 // then leaves favorites unchecked.

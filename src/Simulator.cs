@@ -197,7 +197,7 @@ namespace P3DAircraftSelector
             // it cannot collide with.
             if (bom[0] == 0xff && bom[1] == 0xfe) return Encoding.Unicode;
             if (bom[0] == 0xfe && bom[1] == 0xff) return Encoding.BigEndianUnicode;
-            if (bom[0] == 0 && bom[1] == 0 && bom[2] == 0xfe && bom[3] == 0xff) return Encoding.UTF32;
+            if (bom[0] == 0 && bom[1] == 0 && bom[2] == 0xfe && bom[3] == 0xff) return new UTF32Encoding(true, true);
             return Encoding.Default;
         }
     }

@@ -30,6 +30,7 @@ namespace P3DAircraftSelector
 
         public void GetSimObjectsPaths(List<string> retList)
         {
+            retList.Clear();
             // Only P3D_V4 builds the four config objects. Otherwise the fields keep whatever they
             // held before, and null ones are skipped later.
             if (type == SIMULATOR.P3D_V4)
@@ -62,7 +63,6 @@ namespace P3DAircraftSelector
             // Paths are appended in this fixed order and duplicates are not removed. The same
             // folder can appear more than once.
             retList.AddRange(localPaths);
-            localPaths.Clear();
             AddPathsFromConfigFile(retList);
             AddPathsFromAddonCfg(objectsConfigFile, retList);
             AddPathsFromAddonCfg(userObjectsConfigFile, retList);

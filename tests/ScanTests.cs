@@ -29,6 +29,10 @@ namespace P3DAircraftSelector.Tests
             simulator.GetSimObjectsPaths(paths);
 
             Assert.Equal(new[] { Path.Combine(install, "SimObjects/Boats"), Path.Combine(install, "SimObjects/Airplanes"), Path.Combine(install, "SimObjects/Boats"), rooted }, paths);
+            // A second scan gives the same folders, the local ones included.
+            List<string> again = new List<string>();
+            simulator.GetSimObjectsPaths(again);
+            Assert.Equal(paths, again);
         }
 
         [Fact]

@@ -695,31 +695,31 @@ namespace P3DAircraftSelector
                         bool isGeneral = false;
                         string category = "";
                         double wingSpan = 0;
-                        Livery liveryData = null;
+                        Livery livery = null;
                         while ((line = reader.ReadLine()) != null)
                         {
                             if (line.Trim().Length == 0)
                                 continue;
                             // A new section header closes the current [fltsim] block. The livery
                             // is kept only if it named a texture and its texture folder exists.
-                            if (liveryData != null && line.StartsWith("["))
+                            if (livery != null && line.StartsWith("["))
                             {
-                                // add liveryData and create new object
-                                if (liveryData.textureName != null)
+                                // add livery and create new object
+                                if (livery.textureName != null)
                                 {
                                     string directory = "texture";
                                     // An empty texture name maps to the plain folder: "" gives
                                     // texture, "blue" gives texture.blue.
-                                    if (liveryData.textureName.Length > 0)
+                                    if (livery.textureName.Length > 0)
                                     {
-                                        directory += "." + liveryData.textureName;
+                                        directory += "." + livery.textureName;
                                     }
                                     try
                                     {
-                                        directory = Path.Combine(liveryData.aircraftdir.FullName, directory);
+                                        directory = Path.Combine(livery.aircraftdir.FullName, directory);
                                         if (Directory.Exists(directory))
                                         {
-                                            liveries.Add(liveryData);
+                                            liveries.Add(livery);
                                         }
                                     }
                                     catch
@@ -727,13 +727,13 @@ namespace P3DAircraftSelector
                                         // simply ignore invalid directories
                                     }
                                 }
-                                liveryData = null;
+                                livery = null;
                             }
                             // Only sections starting with [fltsim, in any case, start a livery.
                             // The header line itself is also stored in acdata below.
                             if (line.ToLower().StartsWith("[fltsim"))
                             {
-                                liveryData = new Livery(aircraftDir);
+                                livery = new Livery(aircraftDir);
                             }
                             if (line.ToLower().Replace(" ", "").Trim().Equals("[general]"))
                             {
@@ -794,48 +794,48 @@ namespace P3DAircraftSelector
                             // Keys match by prefix after trimming, in any case. The value is
                             // everything after the first '=' with quotes removed, so
                             // texture="blue" gives blue.
-                            if (liveryData != null && !line.StartsWith("//"))
+                            if (livery != null && !line.StartsWith("//"))
                             {
-                                liveryData.acdata.Add(line.Trim());
+                                livery.acdata.Add(line.Trim());
                                 if (line.ToLower().Trim().StartsWith("title"))
                                 {
-                                    liveryData.title = line.Substring(line.IndexOf('=') + 1).Trim();
+                                    livery.title = line.Substring(line.IndexOf('=') + 1).Trim();
                                 }
                                 if (line.ToLower().Trim().StartsWith("texture"))
                                 {
-                                    liveryData.textureName = line.Substring(line.IndexOf('=') + 1).Replace("\"", "").Trim();
+                                    livery.textureName = line.Substring(line.IndexOf('=') + 1).Replace("\"", "").Trim();
                                 }
                                 if (line.ToLower().Trim().StartsWith("panel"))
                                 {
-                                    liveryData.panelName = line.Substring(line.IndexOf('=') + 1).Replace("\"", "").Trim();
+                                    livery.panelName = line.Substring(line.IndexOf('=') + 1).Replace("\"", "").Trim();
                                 }
                                 if (line.ToLower().Trim().StartsWith("ui_thumbnailfile"))
                                 {
-                                    liveryData.thumbnailName = line.Substring(line.IndexOf('=') + 1).Replace("\"", "").Trim();
+                                    livery.thumbnailName = line.Substring(line.IndexOf('=') + 1).Replace("\"", "").Trim();
                                 }
                                 if (line.ToLower().Trim().StartsWith("ui_variation"))
                                 {
-                                    liveryData.uiVariation = line.Substring(line.IndexOf('=') + 1).Replace("\"", "").Trim();
+                                    livery.uiVariation = line.Substring(line.IndexOf('=') + 1).Replace("\"", "").Trim();
                                 }
                             }
                         }
                         // The last block has no following header, so it is closed here by the same
                         // rule as above.
-                        if (liveryData != null)
+                        if (livery != null)
                         {
-                            if (liveryData.textureName != null)
+                            if (livery.textureName != null)
                             {
                                 string directory = "texture";
-                                if (liveryData.textureName.Length > 0)
+                                if (livery.textureName.Length > 0)
                                 {
-                                    directory += "." + liveryData.textureName;
+                                    directory += "." + livery.textureName;
                                 }
                                 try
                                 {
-                                    directory = Path.Combine(liveryData.aircraftdir.FullName, directory);
+                                    directory = Path.Combine(livery.aircraftdir.FullName, directory);
                                     if (Directory.Exists(directory))
                                     {
-                                        liveries.Add(liveryData);
+                                        liveries.Add(livery);
                                     }
                                 }
                                 catch
@@ -843,7 +843,7 @@ namespace P3DAircraftSelector
                                     // simply ignore invalid directories
                                 }
                             }
-                            liveryData = null;
+                            livery = null;
                         }
                         foreach (Livery l in liveries)
                         {

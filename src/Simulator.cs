@@ -154,14 +154,14 @@ namespace P3DAircraftSelector
                             // Package add-ons point to a folder whose add-on.xml lists components.
                             // Only components in the "simobjects" category are used, and their
                             // relative paths resolve against the package folder, not SimDirectory.
-                            string packageddOnXMLPath = System.IO.Path.Combine(addpack.Path, "add-on.xml");
-                            if (File.Exists(packageddOnXMLPath))
+                            string packageAddOnXmlPath = System.IO.Path.Combine(addpack.Path, "add-on.xml");
+                            if (File.Exists(packageAddOnXmlPath))
                             {
                                 XmlSerializer serializer = new XmlSerializer(typeof(AddOnXml));
-                                using (StreamReader sr = new StreamReader(packageddOnXMLPath))
+                                using (StreamReader sr = new StreamReader(packageAddOnXmlPath))
                                 {
-                                    AddOnXml packageddOnXML = (AddOnXml)serializer.Deserialize(sr);
-                                    foreach (AddonComponent comp in packageddOnXML.components)
+                                    AddOnXml packageAddOnXml = (AddOnXml)serializer.Deserialize(sr);
+                                    foreach (AddonComponent comp in packageAddOnXml.components)
                                     {
                                         if (comp.Category.ToLower().Equals("simobjects"))
                                         {

@@ -101,7 +101,7 @@ namespace P3DAircraftSelector
             this.repeatTimer.Tick += new EventHandler(this.repeatTimer_Tick);
             this.repeatTimer.Interval = 10;
 
-            this.FormClosing += new FormClosingEventHandler(this.Form1_FormClosed1);
+            this.FormClosing += new FormClosingEventHandler(this.MainDialog_FormClosing);
 
             // Favorites:
            this.cbFavorites.Checked = false;
@@ -140,7 +140,7 @@ namespace P3DAircraftSelector
             this.modelHeading += this.headingChange;
         }
 
-        private void Form1_FormClosed1(object sender, FormClosingEventArgs e)
+        private void MainDialog_FormClosing(object sender, FormClosingEventArgs e)
         {
             this.closeConnection();
             this.connectionTimer.Stop();

@@ -315,26 +315,23 @@ namespace P3DAircraftSelector
 
         private void simconnect_OnRecvEvent(SimConnect sender, SIMCONNECT_RECV_EVENT recEvent)
         {
-            uint eventID;
-
-            eventID = recEvent.uEventID;
-            switch (eventID)
+            switch ((INPUT_EVENTS)recEvent.uEventID)
             {
-                case (uint)INPUT_EVENTS.FLY_IT:
+                case INPUT_EVENTS.FLY_IT:
                     bFlySelected_Click(null, null);
                     break;
-                case (uint)INPUT_EVENTS.DROP_IT:
+                case INPUT_EVENTS.DROP_IT:
                     this.cbPosLock.Checked = !this.cbPosLock.Checked;
                     break;
-                case (uint)INPUT_EVENTS.TURN_MODEL_LEFT:
+                case INPUT_EVENTS.TURN_MODEL_LEFT:
                     // One degree in radians (pi/180 ≈ 0.017453); each key press turns the preview
                     // by one degree.
                     this.modelHeading -= 0.017453;
                     break;
-                case (uint)INPUT_EVENTS.TURN_MODEL_RIGHT:
+                case INPUT_EVENTS.TURN_MODEL_RIGHT:
                     this.modelHeading += 0.017453;
                     break;
-                case (uint)INPUT_EVENTS.NEXT_LIVERY:
+                case INPUT_EVENTS.NEXT_LIVERY:
                     // These steps only run while a preview object exists, because they search
                     // relative to the current asset.
                     if (this.simconnect != null && this.asset != null && this.assetObjectId != 0 )
@@ -384,7 +381,7 @@ namespace P3DAircraftSelector
                         }
                     }
                     break;
-                case (uint)INPUT_EVENTS.PREVIOUS_LIVERY:
+                case INPUT_EVENTS.PREVIOUS_LIVERY:
                     if (this.simconnect != null && this.asset != null && this.assetObjectId != 0)
                     {
                         foreach (TreeNode node in treeView1.Nodes)
@@ -426,7 +423,7 @@ namespace P3DAircraftSelector
                         }
                     }
                     break;
-                case (uint)INPUT_EVENTS.NEXT_MODEL:
+                case INPUT_EVENTS.NEXT_MODEL:
                     if (this.simconnect != null && this.asset != null && this.assetObjectId != 0)
                     {
                         foreach (TreeNode node in treeView1.Nodes)
@@ -476,7 +473,7 @@ namespace P3DAircraftSelector
                         }
                     }
                     break;
-                case (uint)INPUT_EVENTS.PREVIOUS_MODEL:
+                case INPUT_EVENTS.PREVIOUS_MODEL:
                     if (this.simconnect != null && this.asset != null && this.assetObjectId != 0)
                     {
                         foreach (TreeNode node in treeView1.Nodes)

@@ -307,7 +307,7 @@ namespace P3DAircraftSelector
                 simconnect.AddToDataDefinition(DEFINITIONS.AC_MOVE_STRUCT, "PLANE HEADING DEGREES TRUE", "radians", SIMCONNECT_DATATYPE.FLOAT64, 0.0f, SimConnect.SIMCONNECT_UNUSED);
                 simconnect.RegisterDataDefineStruct<acMoveStruct>(DEFINITIONS.AC_MOVE_STRUCT);
             }
-            catch (Exception exc)
+            catch (Exception)
             {
                 // it's all right :
             }
@@ -542,7 +542,7 @@ namespace P3DAircraftSelector
                     base.DefWndProc(ref m);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Any error while dispatching ends the dialog.
                 this.Close();
@@ -714,7 +714,7 @@ namespace P3DAircraftSelector
                         break;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
